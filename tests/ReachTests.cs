@@ -37,11 +37,10 @@ public class ReachTests
 
     private static int Wood(Container chest) => chest.GetInventory().CountItems("Wood");
 
-    /// <summary>The player's wood as counted inside the crafting bracket.</summary>
-    private static int CraftingCount(Inventory player)
+    private static int InBracket(Func<int> count)
     {
         Reach.CraftingDepth++;
-        try { return player.CountItems("Wood"); }
+        try { return count(); }
         finally { Reach.CraftingDepth--; }
     }
 
@@ -68,14 +67,8 @@ public class ReachTests
         Assert.True(gui.m_canCraft);
 
         // Outside the bracket, for a quality-2 count and for another inventory, counts are the real ones.
-        Assert.Equal(3, player.CountItems("Wood"));
-        Reach.CraftingDepth++;
-        try
-        {
-            Assert.Equal(0, player.CountItems("Wood", 2));
-            Assert.Equal(4, Wood(chest));
-        }
-        finally { Reach.CraftingDepth--; }
+        Assert.Equal((3, 0, 4),
+            (player.CountItems("Wood"), InBracket(() => player.CountItems("Wood", 2)), InBracket(() => Wood(chest))));
     }
 
     [Fact]
@@ -151,10 +144,10 @@ public class ReachTests
         ward.transform.position = warded.transform.position;
         ward.AddComponent<PrivateArea>().m_radius = 5;
         Chest(6, 10000).GetComponent<ZNetView>().m_zdo = null;
-        Assert.Equal(1, CraftingCount(player));
+        Assert.Equal(1, InBracket(() => player.CountItems("Wood")));
         McCraftReachPlugin.RespectPrivacy.Value = false;
         Time.time += 1;
-        int counted = CraftingCount(player);
+        int counted = InBracket(() => player.CountItems("Wood"));
         McCraftReachPlugin.RespectPrivacy.Value = true;
         Assert.Equal(1111, counted);
     }
