@@ -103,8 +103,8 @@ internal static class Reach
             return 0;
 
         Vector3 pos = Player.m_localPlayer.transform.position;
-        // The cache is rebuilt after 0.5 s or once the player moves more than 4 m (16 is the
-        // squared distance).
+        // The cache is rebuilt after 0.5 s, once the player moves more than 4 m (16 is the
+        // squared distance) or after containers were taken from.
         if (Time.time - _cacheTime > 0.5f || (pos - _cachePos).sqrMagnitude > 16f)
         {
             CountCache.Clear();
@@ -143,11 +143,12 @@ internal static class Reach
             if (have <= 0 || !Prepare(c))
                 continue;
 
-            // Only what is still missing is taken; for example, 7 remaining with 5 here takes 5
-            // and leaves 2.
-            int take = Mathf.Min(have, remaining);
+            // Only what is still missing is taken, counted after Prepare's reload; for example, 7
+            // remaining with 5 here takes 5 and leaves 2.
+            int take = Mathf.Min(CountIn(inv, name, quality), remaining);
             inv.RemoveItem(name, take, quality, true);
             remaining -= take;
+            _cacheTime = -999f;
             if (remaining <= 0)
                 break;
         }
