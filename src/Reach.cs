@@ -192,7 +192,7 @@ internal static class Reach
             // this object for our session, then reset the revision so Load picks it up.
             ZDOMan.instance.ForceSendZDO(ZDOMan.GetSessionID(), nv.GetZDO().m_uid);
             // Setting the revision to uint max makes Load treat the data as changed.
-            CLastRev(c) = unchecked((uint)-1);
+            CLastRev(c) = uint.MaxValue;
             CLoad?.Invoke(c, null);
         }
 
